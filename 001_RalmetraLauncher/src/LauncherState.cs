@@ -111,4 +111,37 @@ namespace Ralmetra.Launcher
         [DataMember(Name = "items", Order = 1)]
         public List<UpdateNote> Items { get; set; } = new List<UpdateNote>();
     }
+
+    /// <summary>
+    /// The settings screen: what the player chose, what takes effect on this machine, and the
+    /// client's own options. Message and Error answer a save.
+    /// </summary>
+    [DataContract]
+    internal sealed class SettingsMessage
+    {
+        [DataMember(Name = "type", Order = 0)] public string Type { get; set; } = "settings";
+        [DataMember(Name = "graphics", Order = 1)] public string Graphics { get; set; } = "";
+        [DataMember(Name = "language", Order = 2)] public string Language { get; set; } = "";
+        [DataMember(Name = "architecture", Order = 3)] public string Architecture { get; set; } = "";
+        [DataMember(Name = "dxvkHud", Order = 4)] public bool DxvkHud { get; set; }
+        [DataMember(Name = "effectiveGraphics", Order = 5)] public string EffectiveGraphics { get; set; } = "";
+        [DataMember(Name = "effectiveLanguage", Order = 6)] public string EffectiveLanguage { get; set; } = "";
+        [DataMember(Name = "effectiveArchitecture", Order = 7)] public string EffectiveArchitecture { get; set; } = "";
+        /// <summary>Null until the Vulkan probe has finished.</summary>
+        [DataMember(Name = "vulkan", Order = 8)] public VulkanInfo Vulkan { get; set; }
+        [DataMember(Name = "dxvkVersion", Order = 9)] public string DxvkVersion { get; set; } = "";
+        [DataMember(Name = "languages", Order = 10)] public List<LanguageOption> Languages { get; set; } = new List<LanguageOption>();
+        [DataMember(Name = "os64", Order = 11)] public bool Os64 { get; set; }
+        [DataMember(Name = "hasX64", Order = 12)] public bool HasX64 { get; set; }
+        [DataMember(Name = "hasX32", Order = 13)] public bool HasX32 { get; set; }
+        [DataMember(Name = "dxvkX64", Order = 14)] public bool DxvkX64 { get; set; }
+        [DataMember(Name = "dxvkX32", Order = 15)] public bool DxvkX32 { get; set; }
+        /// <summary>True while games of this folder are open, so saved settings wait for them.</summary>
+        [DataMember(Name = "pending", Order = 16)] public bool Pending { get; set; }
+        [DataMember(Name = "options", Order = 17)] public ClientOptions Options { get; set; }
+        [DataMember(Name = "resolutions", Order = 18)] public List<Resolution> Resolutions { get; set; } = new List<Resolution>();
+        [DataMember(Name = "desktop", Order = 19)] public Resolution Desktop { get; set; }
+        [DataMember(Name = "message", Order = 20, EmitDefaultValue = false)] public string Message { get; set; }
+        [DataMember(Name = "error", Order = 21)] public bool Error { get; set; }
+    }
 }

@@ -1,13 +1,227 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Ralmetra.Launcher.Core;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace Ralmetra.Launcher
 {
+    internal static class Program
+    {
+        /// <summary>
+        /// The game folder is the launcher's own folder. Started anywhere else, the launcher installs
+        /// itself, starts the installed copy and ends.
+        /// </summary>
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var folder = Path.GetDirectoryName(Application.ExecutablePath);
+            var config = LauncherConfig.Load(folder);
+            if (!Installer.IsInstallation(folder))
+            {
+                using (var prompt = new InstallPrompt(config))
+                    if (prompt.ShowDialog() == DialogResult.OK) Installer.StartInstalled(prompt.Launcher);
+                return;
+            }
+            Installer.RetireOldName(folder, Application.ExecutablePath, config.Name);
+            UpdateEngine.CleanupLeftovers(folder);
+            Application.Run(new MainWindow(folder, config));
+        }
+    }
+
+    /// <summary>Asks where to install until Installer.Problem has nothing against the folder.</summary>
+    internal sealed class InstallPrompt : Form
+    {
+        private readonly TextBox folder = new TextBox { Left = 16, Top = 40, Width = 380 };
+        private readonly Label problem = new Label { Left = 16, Top = 72, Width = 470, Height = 48, ForeColor = Color.Firebrick };
+
+        public InstallPrompt(LauncherConfig config)
+        {
+            Text = "Instalar " + config.Name;
+            ClientSize = new Size(500, 170);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            StartPosition = FormStartPosition.CenterScreen;
+            folder.Text = Installer.SuggestedFolder(config.InstallFolder);
+            var choose = new Button { Text = "Escolher...", Left = 404, Top = 38, Width = 82 };
+            var install = new Button { Text = "Instalar", Left = 310, Top = 130, Width = 86 };
+            var cancel = new Button { Text = "Cancelar", Left = 404, Top = 130, Width = 82, DialogResult = DialogResult.Cancel };
+            choose.Click += (sender, args) =>
+            {
+                using (var dialog = new FolderBrowserDialog { SelectedPath = folder.Text })
+                    if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath;
+            };
+            install.Click += (sender, args) =>
+            {
+                problem.Text = Installer.Problem(folder.Text) ?? "";
+                if (problem.Text.Length > 0) return;
+                try
+                {
+                    Launcher = Installer.Install(folder.Text, config.Name);
+                    DialogResult = DialogResult.OK;
+                }
+                catch (Exception exception) { problem.Text = exception.Message; }
+            };
+            Controls.AddRange(new Control[] { new Label { Text = "Pasta da instalação:", Left = 16, Top = 16, Width = 470 }, folder, choose, problem, install, cancel });
+            AcceptButton = install;
+            CancelButton = cancel;
+        }
+
+        public string Launcher { get; private set; }
+    }
+
+    /// <summary>
+    /// The launcher window: the page in WebView2, behind LoadingSplash until the page says it is
+    /// ready. Page messages go to the controller or the account bridge; their answers go back as JSON.
+    /// </summary>
+    internal sealed class MainWindow : Form
+    {
+        private readonly string folder;
+        private readonly LauncherConfig config;
+        private readonly LauncherController controller;
+        private readonly AccountBridge bridge;
+        private readonly WebView2 web = new WebView2 { Dock = DockStyle.Fill };
+        private readonly LoadingSplash splash;
+        private readonly Timer poll = new Timer { Interval = 5 * 60 * 1000 };
+
+        public MainWindow(string folder, LauncherConfig config)
+        {
+            this.folder = folder;
+            this.config = config;
+            Text = config.Name;
+            ClientSize = new Size(1100, 680);
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = Color.FromArgb(12, 14, 22);
+            splash = new LoadingSplash(config.Name, BackColor) { Dock = DockStyle.Fill };
+            Controls.Add(web);
+            Controls.Add(splash);
+            splash.BringToFront();
+            controller = new LauncherController(folder, config, Post, Post, AfterLaunch, Restart);
+            if (!string.IsNullOrWhiteSpace(config.ApiUrl)) bridge = new AccountBridge(new AccountClient(config.ApiUrl), PostText);
+            web.WebMessageReceived += (sender, args) => _ = HandleAsync(Json.Parse<BridgeMessage>(Encoding.UTF8.GetBytes(args.TryGetWebMessageAsString())));
+            poll.Tick += async (sender, args) =>
+            {
+                await controller.CheckForNewVersionAsync();
+                if (bridge != null) await bridge.StatusAsync();
+            };
+            Load += async (sender, args) =>
+            {
+                await web.EnsureCoreWebView2Async();
+                using (var page = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("index.html")))
+                    web.CoreWebView2.NavigateToString(page.ReadToEnd());
+            };
+        }
+
+        private void Post<T>(T message) { PostText(Json.ToText(message)); }
+
+        private void PostText(string json)
+        {
+            if (InvokeRequired) BeginInvoke(new Action(() => PostText(json)));
+            else web.CoreWebView2?.PostWebMessageAsJson(json);
+        }
+
+        private void AfterLaunch(string what)
+        {
+            if (what == "minimize") WindowState = FormWindowState.Minimized;
+            else if (what == "restore")
+            {
+                WindowState = FormWindowState.Normal;
+                Activate();
+            }
+        }
+
+        private void Restart()
+        {
+            Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false, WorkingDirectory = folder });
+            Close();
+        }
+
+        /// <summary>The page's types are listed at the top of ui/index.html.</summary>
+        internal async Task HandleAsync(BridgeMessage message)
+        {
+            switch (message.Type)
+            {
+                case "ready":
+                    splash.Hide();
+                    Post(new UiConfig
+                    {
+                        Name = config.Name, LauncherVersion = Application.ProductVersion, Links = config.Links.Keys.ToList(),
+                        News = await NewsAsync(), Notes = config.UpdateNotes
+                    });
+                    Post(controller.State);
+                    Post(controller.Setup.Describe(controller.GamesOpen));
+                    _ = DescribeAfterDetectionAsync();
+                    if (bridge != null) _ = bridge.StartAsync();
+                    else Post(new AccountMessage { Enabled = false });
+                    await controller.SendPendingCrashReportsAsync();
+                    poll.Start();
+                    await controller.CheckAsync(false);
+                    break;
+                case "play":
+                    await PlayAsync();
+                    break;
+                case "retry":
+                    await controller.CheckAsync(false);
+                    break;
+                case "repair":
+                    await controller.CheckAsync(true);
+                    break;
+                case "settings:save":
+                    var settings = new GameSettings { Graphics = message.Graphics, Language = message.Language, Architecture = message.Architecture, DxvkHud = message.DxvkHud };
+                    Post(await controller.SaveSettingsAsync(settings, message.Options));
+                    break;
+                case "link":
+                    if (message.Key != null && config.Links.TryGetValue(message.Key, out var url)) Process.Start(url);
+                    break;
+                default:
+                    if (bridge != null) await bridge.HandleAsync(message);
+                    break;
+            }
+        }
+
+        private async Task DescribeAfterDetectionAsync()
+        {
+            await controller.Setup.DetectAsync();
+            Post(controller.Setup.Describe(controller.GamesOpen));
+        }
+
+        /// <summary>From newsUrl when it is set and answers; otherwise the news in launcher.json.</summary>
+        private async Task<List<NewsItem>> NewsAsync()
+        {
+            if (string.IsNullOrWhiteSpace(config.NewsUrl)) return config.News;
+            try
+            {
+                using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+                    return Json.Parse<List<NewsItem>>(await http.GetByteArrayAsync(config.NewsUrl));
+            }
+            catch (Exception) { return config.News; }
+        }
+
+        /// <summary>With an account service, the active account plays with its ticket and is marked playing meanwhile.</summary>
+        private async Task PlayAsync()
+        {
+            var account = bridge?.Active;
+            if (account == null)
+            {
+                await controller.PlayAsync("", null);
+                return;
+            }
+            bridge.SetPlaying(account, true);
+            try { await controller.PlayAsync(account.Username, () => bridge.GameArgumentsAsync(account), account.Token); }
+            finally { bridge.SetPlaying(account, false); }
+        }
+    }
+
     /// <summary>
     /// One inbound shape carries every request from the page. Fields that a given type does not use
     /// stay null or false.
@@ -129,5 +343,15 @@ namespace Ralmetra.Launcher
         public List<CharacterInfo> Characters { get; set; } = new List<CharacterInfo>();
         public RewardStateInfo Rewards { get; set; }
         public bool Playing { get; set; }
+    }
+
+    /// <summary>
+    /// Width and height, serialized as "width" then "height".
+    /// </summary>
+    [DataContract]
+    internal sealed class Resolution
+    {
+        [DataMember(Name = "width", Order = 0)] public int Width { get; set; }
+        [DataMember(Name = "height", Order = 1)] public int Height { get; set; }
     }
 }

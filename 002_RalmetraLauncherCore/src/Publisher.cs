@@ -175,7 +175,7 @@ namespace Ralmetra.Launcher.Core
             this.publicKey = publicKey;
         }
 
-        public async System.Threading.Tasks.Task<Manifest> FetchManifestAsync(CancellationToken cancellation)
+        public async System.Threading.Tasks.Task<Manifest> FetchManifestAsync(CancellationToken cancellation = default)
         {
             byte[] data;
             byte[] signature;
@@ -217,7 +217,7 @@ namespace Ralmetra.Launcher.Core
         }
 
         /// <summary>Calcula o que difere. O cache de hashes evita reler o que já foi conferido.</summary>
-        public UpdatePlan Plan(Manifest manifest, bool repair, IProgress<UpdateProgress> progress, CancellationToken cancellation)
+        public UpdatePlan Plan(Manifest manifest, bool repair, IProgress<UpdateProgress> progress, CancellationToken cancellation = default)
         {
             var cache = FileHashCache.Load(gameDirectory);
             // With an empty cache every file is hashed from disk again.
@@ -259,7 +259,7 @@ namespace Ralmetra.Launcher.Core
         /// um download que falha deixa os arquivos de antes.
         /// </summary>
         public async System.Threading.Tasks.Task ApplyAsync(UpdatePlan plan, IProgress<UpdateProgress> progress,
-            CancellationToken cancellation)
+            CancellationToken cancellation = default)
         {
             if (plan.UpToDate) return;
 
