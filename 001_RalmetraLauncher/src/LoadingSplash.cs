@@ -38,8 +38,9 @@ namespace Ralmetra.Launcher
             Graphics graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            // Sizes are given for 96 DPI, so at 144 DPI the scale is 1.5.
-            float scale = ((float)DeviceDpi) / 96f;
+            // Sizes are given for 96 DPI, so at 144 DPI the scale is 1.5. The DPI comes from the Graphics,
+            // which Mono also has (it lacks Control.DeviceDpi, and painting with it ends the program).
+            float scale = graphics.DpiY / 96f;
             // The block sits 30 px (scaled) above the middle, leaving room for the spinner and
             // label below.
             PointF center = new PointF((float)Width / 2f, (float)Height / 2f - 30f * scale);
