@@ -19,7 +19,7 @@ namespace Ralmetra.Launcher.Core
         public static string Resolve(string root, string relative)
         {
             var top = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(relative) || relative.StartsWith("/") || Path.IsPathRooted(relative))
+            if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative))
                 throw new UpdateException("Caminho inválido na pasta do jogo: " + relative);
             var full = Path.GetFullPath(Path.Combine(top, relative.Replace('/', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(top, StringComparison.OrdinalIgnoreCase))
