@@ -127,7 +127,7 @@ namespace Ralmetra.Launcher
         private void PostText(string json)
         {
             if (InvokeRequired) BeginInvoke(new Action(() => PostText(json)));
-            else web.CoreWebView2?.PostWebMessageAsJson(json);
+            else web.CoreWebView2.PostWebMessageAsJson(json);
         }
 
         private void AfterLaunch(string what)

@@ -118,7 +118,7 @@ namespace Ralmetra.Launcher.Tests
                 Assert.False(Answers(port));
                 var args = File.ReadAllText(Path.Combine(bin.Path, "args"));
                 Assert.Contains($"-L 127.0.0.1:{port}:db.internal:{port}", args);
-                Assert.Contains("-i \"" + Path.Combine(game.Path, "connection", "id_ed25519") + "\"", "-i \"" + args.Split(new[] { "-i " }, 2, StringSplitOptions.None)[1].Split(' ')[0] + "\"");
+                Assert.Contains("-i " + Path.Combine(game.Path, "connection", "id_ed25519") + " ", args);
                 Assert.EndsWith("player@game.example", args.Trim());
             }
         }
