@@ -106,7 +106,12 @@ namespace Ralmetra.Launcher
             Controls.Add(web);
             Controls.Add(splash);
             splash.BringToFront();
-            controller = new LauncherController(folder, config, Post, Post, AfterLaunch, Restart);
+            // At ready a client may have been installed or closed, so the settings form is sent again.
+            controller = new LauncherController(folder, config, state =>
+            {
+                Post(state);
+                if (state.Phase == "ready") Post(controller.Setup.Describe(controller.GamesOpen));
+            }, Post, AfterLaunch, Restart);
             if (!string.IsNullOrWhiteSpace(config.ApiUrl)) bridge = new AccountBridge(new AccountClient(config.ApiUrl), PostText);
             web.WebMessageReceived += (sender, args) => _ = HandleAsync(Json.Parse<BridgeMessage>(Encoding.UTF8.GetBytes(args.TryGetWebMessageAsString())));
             poll.Tick += async (sender, args) =>

@@ -35,9 +35,12 @@ namespace Ralmetra.Launcher.Tests
         }
 
         [Fact]
-        public void RetryGoesToTheController()
+        public void RetryGoesToTheControllerAndReadySendsTheSettingsAgain()
         {
-            Assert.Contains("{\"type\":\"state\",\"phase\":\"ready\",\"title\":\"Jogo não encontrado\"", Route("", new BridgeMessage { Type = "retry" }));
+            var output = Route("", new BridgeMessage { Type = "retry" });
+            var ready = output.IndexOf("{\"type\":\"state\",\"phase\":\"ready\",\"title\":\"Jogo não encontrado\"", StringComparison.Ordinal);
+            Assert.True(ready >= 0, output);
+            Assert.Contains("{\"type\":\"settings\"", output.Substring(ready));
         }
 
         [Fact]
