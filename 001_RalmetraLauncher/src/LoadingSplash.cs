@@ -38,8 +38,7 @@ namespace Ralmetra.Launcher
             Graphics graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            // Sizes are given for 96 DPI, so at 144 DPI the scale is 1.5. The DPI comes from the Graphics,
-            // which Mono also has (it lacks Control.DeviceDpi, and painting with it ends the program).
+            // Sizes are given for 96 DPI, so at 144 DPI the scale is 1.5.
             float scale = graphics.DpiY / 96f;
             // The block sits 30 px (scaled) above the middle, leaving room for the spinner and
             // label below.
