@@ -148,7 +148,7 @@ namespace Ralmetra.Launcher
         private void CloseTunnel()
         {
             if (--tunnelUsers > 0 || tunnel == null) return;
-            try { if (!tunnel.HasExited) tunnel.Kill(); }
+            try { if (!tunnel.HasExited) { tunnel.Kill(); tunnel.WaitForExit(); } }
             catch (Exception) { }
             tunnel.Dispose();
             tunnel = null;
