@@ -460,10 +460,10 @@ namespace Ralmetra.Launcher
                     await PostAsync(Json.ReadFile<CrashReport>(path), null);
                     File.Delete(path);
                 }
-                catch (System.Net.Http.HttpRequestException)
+                catch (Exception exception) when (exception is System.Net.Http.HttpRequestException || exception is TaskCanceledException)
                 {
-                    // A network failure, 5xx or 429 stops the pass and leaves this file and later
-                    // ones for the next call.
+                    // A network failure, timeout, 5xx or 429 stops the pass and leaves this file and
+                    // later ones for the next call.
                     return;
                 }
                 catch (Exception)

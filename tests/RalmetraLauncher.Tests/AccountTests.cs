@@ -125,6 +125,12 @@ namespace Ralmetra.Launcher.Tests
                 var pending = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorneRa", "crash-reports");
                 Assert.Null(await new CrashReporter(game.Path, Down).SendAsync(report, null));
                 Assert.NotEmpty(Directory.GetFiles(pending));
+                // A service that never answers times out, and the report stays for the next start.
+                var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silent.Start();
+                await new CrashReporter(game.Path, "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "/").SendPendingAsync();
+                silent.Stop();
+                Assert.NotEmpty(Directory.GetFiles(pending));
                 await new CrashReporter(game.Path, service.Url).SendPendingAsync();
                 Assert.Empty(Directory.GetFiles(pending));
             }
