@@ -317,11 +317,15 @@ namespace Ralmetra.Launcher
             finally
             {
                 // Also covers failures before the client opened. A session counted as open is
-                // removed once RunAsync returns.
-                launching = false;
+                // removed once RunAsync returns; its launch ended when it opened, and another may
+                // be under way now.
                 if (opened)
                 {
                     openGames.Remove(who);
+                }
+                else
+                {
+                    launching = false;
                 }
             }
             // The failure is already on screen, so crash handling and the version check are
@@ -331,7 +335,8 @@ namespace Ralmetra.Launcher
                 return;
             }
             // A crash is reported even when other games remain open. Otherwise the screen goes
-            // back to playing, or to ready, which then triggers the version poll.
+            // back to playing, or to ready, which then triggers the version poll, unless another
+            // launch is under way and shows its own state.
             if (exit != null && CrashReporter.IsCrash(exit))
             {
                 await ReportCrashAsync(exit, who, token);
@@ -340,7 +345,7 @@ namespace Ralmetra.Launcher
             {
                 ShowPlaying();
             }
-            else
+            else if (!launching)
             {
                 Show("ready", "Pronto para jogar", "O jogo foi fechado.", -1.0, true, true, false);
                 await CheckForNewVersionAsync();

@@ -54,8 +54,18 @@ namespace Ralmetra.Launcher.Tests
         [Fact]
         public async Task PlayPassesTheArgumentsToTheClient()
         {
-            await controller.PlayAsync("goku", () => Task.FromResult<string?>("--id=goku --ticket=abc"));
+            var first = controller.PlayAsync("goku", () => Task.FromResult<string?>("--id=goku --ticket=abc"));
+            while (Last.Phase != "playing") await Task.Delay(20);
+            // A second launch still waiting for its ticket when the first game closes stays launching.
+            var ticket = new TaskCompletionSource<string?>();
+            var second = controller.PlayAsync("vegeta", () => ticket.Task);
+            await first;
+            Assert.Equal("launching", Last.Phase);
+            ticket.SetResult("--id=vegeta");
+            await second;
+            Assert.Equal("ready", Last.Phase);
             Assert.Contains("args: --id=goku --ticket=abc", game.Read("dbolog.txt"));
+            Assert.Contains("args: --id=vegeta", game.Read("dbolog.txt"));
         }
 
         [Fact]
