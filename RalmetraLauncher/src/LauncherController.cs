@@ -77,14 +77,14 @@ namespace Ralmetra.Launcher
                         await Setup.PrepareAsync(true);
                         message = "Salvo e aplicado.";
                     }
-                    catch (UpdateException exception2)
+                    catch (UpdateException exception)
                     {
-                        message = exception2.Message;
+                        message = exception.Message;
                         error = true;
                     }
-                    catch (Exception exception3)
+                    catch (Exception exception)
                     {
-                        message = "Não foi possível aplicar: " + exception3.Message;
+                        message = "Não foi possível aplicar: " + exception.Message;
                         error = true;
                     }
                 }
@@ -227,9 +227,9 @@ namespace Ralmetra.Launcher
                 bool canRetry = exception.InnerException != null && !(exception.InnerException is InvalidDataException) && runner.ClientExists;
                 Show("error", "Não foi possível atualizar", exception.Message, -1.0, canRetry, true, true);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Show("error", "Erro inesperado", exception2.Message, -1.0, false, true, true);
+                Show("error", "Erro inesperado", exception.Message, -1.0, false, true, true);
             }
         }
 
@@ -304,15 +304,15 @@ namespace Ralmetra.Launcher
                 failed = true;
                 ShowFailure("Não foi possível abrir o jogo", exception.Message, true);
             }
-            catch (AccountException exception2)
+            catch (AccountException exception)
             {
                 failed = true;
-                ShowFailure("Não foi possível entrar", exception2.Message, false);
+                ShowFailure("Não foi possível entrar", exception.Message, false);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 failed = true;
-                ShowFailure("Erro ao abrir o jogo", exception3.Message, true);
+                ShowFailure("Erro ao abrir o jogo", exception.Message, true);
             }
             finally
             {
@@ -385,7 +385,7 @@ namespace Ralmetra.Launcher
         private void ShowPlaying()
         {
             // Empty names are counted in the title but left out of the list.
-            Show("playing", (openGames.Count == 1) ? "Jogando" : string.Format("{0} jogos abertos", openGames.Count), string.Join(", ", openGames.Where((string name) => name.Length > 0)), -1.0, true, false, false);
+            Show("playing", openGames.Count == 1 ? "Jogando" : string.Format("{0} jogos abertos", openGames.Count), string.Join(", ", openGames.Where(name => name.Length > 0)), -1.0, true, false, false);
         }
 
         private void ShowFailure(string title, string message, bool retry)
