@@ -426,8 +426,7 @@ namespace Ralmetra.Launcher
         {
             try
             {
-                var id = await PostAsync(report, token);
-                return id;
+                return await PostAsync(report, token);
             }
             catch (Exception)
             {

@@ -26,7 +26,7 @@ namespace Ralmetra.Launcher
         [OnDeserializing]
         private void Defaults(StreamingContext context)
         {
-            Id = (Name = "");
+            Id = Name = "";
         }
     }
 
@@ -164,7 +164,7 @@ namespace Ralmetra.Launcher
         [OnDeserializing]
         private void Defaults(StreamingContext context)
         {
-            Host = (User = (InternalHost = ""));
+            Host = User = InternalHost = "";
             Port = 22;
             Ports = new List<int>();
             // Default key and known-hosts paths when the file gives none.

@@ -95,7 +95,7 @@ namespace Ralmetra.Launcher
         private void Defaults(StreamingContext context)
         {
             // Url gets no default, so it stays null unless given.
-            Text = (Date = (Title = ""));
+            Text = Date = Title = "";
         }
     }
 

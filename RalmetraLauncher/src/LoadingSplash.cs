@@ -18,7 +18,7 @@ namespace Ralmetra.Launcher
             // blank name gives an empty top and no second line.
             string[] parts = name.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             top = parts.Length != 0 ? parts[0].ToUpperInvariant() : "";
-            bottom = ((parts.Length > 1) ? parts[1].ToUpperInvariant() : "");
+            bottom = parts.Length > 1 ? parts[1].ToUpperInvariant() : "";
             BackColor = background;
             // Double buffering and painting only in WM_PAINT avoid flicker at timer rate.
             // ResizeRedraw repaints everything because the layout is centred.
@@ -42,7 +42,7 @@ namespace Ralmetra.Launcher
             float scale = graphics.DpiY / 96f;
             // The block sits 30 px (scaled) above the middle, leaving room for the spinner and
             // label below.
-            PointF center = new PointF((float)Width / 2f, (float)Height / 2f - 30f * scale);
+            PointF center = new PointF(Width / 2f, Height / 2f - 30f * scale);
             using (var glow = new GraphicsPath())
             {
                 float radius = 260f * scale;
@@ -77,7 +77,7 @@ namespace Ralmetra.Launcher
                 graphics.DrawString(spaced, smallFont, white, new RectangleF(0f, center.Y - 8f * scale, Width, 30f * scale), align);
             }
             float spin = 15f * scale;
-            var arcCenter = new PointF((float)Width / 2f, center.Y + 62f * scale);
+            var arcCenter = new PointF(Width / 2f, center.Y + 62f * scale);
             var arc = new RectangleF(arcCenter.X - spin, arcCenter.Y - spin, spin * 2f, spin * 2f);
             using (var track = new Pen(Color.FromArgb(40, 255, 255, 255), 3f * scale))
             {
