@@ -82,9 +82,9 @@ namespace Ralmetra.Launcher
             var root = Path.GetPathRoot(full).TrimEnd('\\');
             // For "D:\" both sides trim to "D:", so the drive root is rejected.
             if (root.Length == full.TrimEnd('\\').Length) return "Escolha uma pasta, não a raiz do disco.";
-            foreach (var variable in new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
+            foreach (var location in new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
             {
-                var blocked = Environment.GetFolderPath(variable);
+                var blocked = Environment.GetFolderPath(location);
                 // Skipped when the system reports no such folder.
                 if (blocked.Length == 0) continue;
                 // Both sides get a trailing backslash, so "C:\Program Files Games" does not match

@@ -264,7 +264,7 @@ namespace Ralmetra.Launcher
     /// <summary>Remembers logins, protected with DPAPI per Windows account.</summary>
     internal static class SessionStore
     {
-        private static readonly string File = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALMETRA", "Launcher", "sessions.dat");
+        private static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALMETRA", "Launcher", "sessions.dat");
         /// <summary>
         /// Protect and Unprotect must use the same entropy. Changing it makes an existing file
         /// undecryptable, and Load then returns an empty list.
@@ -283,7 +283,7 @@ namespace Ralmetra.Launcher
                 // Only the same Windows user can decrypt the file. Entries whose token is not
                 // exactly 64 characters are dropped. Any read, decrypt or parse failure gives an
                 // empty list.
-                return System.IO.File.Exists(File) ? Json.Parse<List<Saved>>(ProtectedData.Unprotect(System.IO.File.ReadAllBytes(File), Entropy, DataProtectionScope.CurrentUser)).Where(saved => saved.Token.Length == 64).ToList() : new List<Saved>();
+                return File.Exists(FilePath) ? Json.Parse<List<Saved>>(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Entropy, DataProtectionScope.CurrentUser)).Where(saved => saved.Token.Length == 64).ToList() : new List<Saved>();
             }
             catch (Exception) { return new List<Saved>(); }
         }
@@ -294,9 +294,9 @@ namespace Ralmetra.Launcher
                 var list = sessions.ToList();
                 // An empty list deletes the file instead of writing an empty one. All failures are
                 // swallowed, so saving never throws.
-                if (list.Count == 0) { if (System.IO.File.Exists(File)) System.IO.File.Delete(File); return; }
-                Directory.CreateDirectory(Path.GetDirectoryName(File));
-                System.IO.File.WriteAllBytes(File, ProtectedData.Protect(Json.ToBytes(list), Entropy, DataProtectionScope.CurrentUser));
+                if (list.Count == 0) { if (File.Exists(FilePath)) File.Delete(FilePath); return; }
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllBytes(FilePath, ProtectedData.Protect(Json.ToBytes(list), Entropy, DataProtectionScope.CurrentUser));
             }
             catch (Exception) { }
         }
