@@ -66,7 +66,7 @@ namespace Ralmetra.Launcher
             // Either the client executable or the launcher's work folder marks a folder as an
             // installation.
             return File.Exists(Path.Combine(folder, "Client.exe")) ||
-                   Directory.Exists(Path.Combine(folder, ".ralmetra-launcher"));
+                   Directory.Exists(GamePaths.Work(folder));
         }
 
         // Null se a pasta pode ser usada para a instalação.

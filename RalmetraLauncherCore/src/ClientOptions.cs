@@ -340,7 +340,7 @@ namespace Ralmetra.Launcher.Core
         /// </summary>
         private static int Volume(System.Collections.Generic.Dictionary<string, string> values, string key, int fallback)
         {
-            if (!values.TryGetValue("SOUND/" + key, out string raw)) return fallback;
+            if (!values.TryGetValue(Sound + "/" + key, out string raw)) return fallback;
             var match = Regex.Match(raw, @"^\s*-?\d*\.?\d+");
             return match.Success && double.TryParse(match.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
                 ? (int)Math.Round(Math.Max(0, Math.Min(1, value)) * 100) : 0;

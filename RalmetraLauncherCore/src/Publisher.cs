@@ -31,7 +31,7 @@ namespace Ralmetra.Launcher.Core
             foreach (var path in Directory.EnumerateFiles(clientDirectory, "*", SearchOption.AllDirectories))
             {
                 var relative = Relative(clientDirectory, path);
-                if (relative.StartsWith(".ralmetra-launcher/", StringComparison.OrdinalIgnoreCase)) continue;
+                if (relative.StartsWith(GamePaths.WorkFolder + "/", StringComparison.OrdinalIgnoreCase)) continue;
                 // Exclude wins over everything, and ifMissing wins over include, so a file matched
                 // by both is published only-if-missing.
                 if (exclude.Any(rule => rule.IsMatch(relative))) continue;
