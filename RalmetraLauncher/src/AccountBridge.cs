@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Ralmetra.Launcher.Core;
 
-#region Bridge
-
 /// <summary>
 /// Holds the signed-in accounts and which one is active. Service results go to the page as JSON
 /// messages through the post callback.
@@ -335,4 +333,3 @@ internal sealed class AccountException : Exception
     public string? Code { get; }
     public int Status { get; }
 }
-#endregion

@@ -2,8 +2,6 @@ namespace Ralmetra.Launcher;
 
 using System.Runtime.Serialization;
 
-#region Models
-
 /// <summary>
 /// Account as sent by the service. Each DataMember name must match its JSON key exactly.
 /// </summary>
@@ -45,4 +43,3 @@ internal sealed class CharacterInfo
     [DataMember(Name = "playSeconds")] public long PlaySeconds { get; set; }
     [DataMember(Name = "deletePending")] public bool DeletePending { get; set; }
 }
-#endregion
