@@ -383,7 +383,7 @@ namespace Ralmetra.Launcher.Core
                 {
                     throw;
                 }
-                catch (Exception exception) when (attempt < 3)
+                catch (Exception) when (attempt < 3)
                 {
                     // Undoes this attempt's progress, since the ".part" file is recreated from
                     // zero.
